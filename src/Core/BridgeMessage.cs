@@ -245,3 +245,31 @@ public static class JsonObjectExtensions
             ? (int)d
             : null;
 }
+
+/// <summary>Why a message was refused; kept so a dropped message can be logged with its cause.</summary>
+public enum BridgeParseError
+{
+    TooLarge,
+    NotAnObject,
+    MissingType,
+    BadVersion,
+    BadPayload,
+}
+
+/// <summary>Thrown by <see cref="BridgeMessage.Parse"/> with the reason the message was refused.</summary>
+public sealed class BridgeParseException(BridgeParseError error) : Exception($"Bridge message refused: {error}")
+{
+    public BridgeParseError Error { get; } = error;
+}
+
+/// <summary>
+/// The bridge version both sides speak. This host speaks version 1 only: replies are written as
+/// v 1 and nothing branches on a higher one, so a newer page is brought down to 1.
+/// </summary>
+public static class Bridge
+{
+    public const int HostVersion = 1;
+
+    public static int Negotiate(int? pageVersion) =>
+        pageVersion is { } v && v >= 1 ? Math.Min(v, HostVersion) : HostVersion;
+}

@@ -126,6 +126,39 @@ public sealed partial class MeetingAudioStore
         }
     }
 
+    /// <summary>
+    /// Deletes a kept meeting's audio. The meeting being kept is closed first,
+    /// or an open handle would block the delete and the next Append would make
+    /// the folder again. Failures are logged, not thrown: Sweep runs in a task
+    /// nobody awaits.
+    /// </summary>
+    public void Discard(string id)
+    {
+        if (!ValidMeeting(id))
+        {
+            return;
+        }
+        lock (_gate)
+        {
+            if (id == _meeting)
+            {
+                CloseFiles();
+                _meeting = null;
+            }
+            try
+            {
+                if (Directory.Exists(Folder(id)))
+                {
+                    Directory.Delete(Folder(id), recursive: true);
+                }
+            }
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException)
+            {
+                Log($"Discarding the meeting's audio failed: {e.Message}");
+            }
+        }
+    }
+
     private void CloseFiles()
     {
         foreach (var f in _files.Values)

@@ -53,3 +53,11 @@ public static class NavigationPolicy
         return url != null && url.IsAbsoluteUri && url.Scheme == "https" && !string.IsNullOrEmpty(url.Host);
     }
 }
+
+/// <summary>What the web view does with a navigation: let it run, stop it, or stop it and hand the URL to the OS.</summary>
+public enum NavigationDecision
+{
+    Allow,
+    Cancel,
+    OpenExternally,
+}

@@ -72,3 +72,15 @@ public sealed record RecordingAction(string Id, string Title)
         return title is { Length: > 0 } ? new RecordingAction(id, title[..Math.Min(title.Length, 30)]) : null;
     }
 }
+
+/// <summary>
+/// Where the page's recording is; Starting and Stopping are their own phases so the pill and the
+/// tray can show a recording that is not yet, or no longer, taking audio.
+/// </summary>
+public enum RecordingPhase
+{
+    Idle,
+    Starting,
+    Recording,
+    Stopping,
+}

@@ -61,6 +61,9 @@ public sealed record CopyState(bool Ready, bool Stale, int Notes);
 /// <summary>Page state reported by the page over the bridge.</summary>
 public sealed record PageState(bool SignedIn = false, Route Route = null, string Title = "", bool CanGoBack = false, bool CanGoForward = false, bool Recording = false, string Plan = null, CopyState Copy = null)
 {
+    /// <summary>The state before any page has reported one: no route yet.</summary>
+    public static PageState None { get; } = new();
+
     public static PageState From(BridgeMessage m)
     {
         CopyState copy = null;

@@ -269,3 +269,20 @@ public sealed class SpeechPipeline : IDisposable
 		_queue.Dispose();
 	}
 }
+
+/// <summary>
+/// Recognises one phrase. An interface so the pipeline's ordering and speaker rules can run
+/// without the Parakeet graphs.
+/// </summary>
+public interface IPhraseRecognizer
+{
+	ParakeetResult Transcribe(float[] samples);
+}
+
+/// <summary>
+/// Splits one phrase into speaker turns, time-ordered; an empty list means no speaker.
+/// </summary>
+public interface IPhraseSpeakers
+{
+	List<PhraseTurn> Turns(float[] samples);
+}

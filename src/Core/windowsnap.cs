@@ -107,4 +107,19 @@ namespace FenlaTor.Core
         private static bool Faceless(IReadOnlyList<SnapScreen> screens, int px, int py) =>
             !screens.Any(s => s.Bounds.Contains(px, py));
     }
+
+    /// <summary>
+    /// Where a drag snaps the window. None comes first so a default value means no snap.
+    /// </summary>
+    public enum SnapTarget
+    {
+        None,
+        Left,
+        Right,
+        TopLeft,
+        TopRight,
+        BottomLeft,
+        BottomRight,
+        Maximize,
+    }
 }
