@@ -82,6 +82,58 @@ sealed class MainWindow : Window, IBridgeHandler
     public string? LastNavigationError { get; private set; }
     public nint Hwnd => WinRT.Interop.WindowNative.GetWindowHandle(this);
 
+    /// <summary>
+    /// Builds the views in the order their users need them: ConfigureWindow's contrast pass
+    /// reads the offline view and the download bar, and the web start needs the web view and
+    /// the offline view. AppController decides how the window first appears, so nothing here
+    /// activates it.
+    /// </summary>
+    public MainWindow(AppController app)
+    {
+        _app = app;
+        // Hidden until Reveal, so a half-painted page is never shown.
+        _web = new Microsoft.UI.Xaml.Controls.WebView2 { Opacity = 0, DefaultBackgroundColor = AppConfig.Canvas };
+        _offlineTitle = new Microsoft.UI.Xaml.Controls.TextBlock
+        {
+            FontSize = 20, TextWrapping = TextWrapping.Wrap, TextAlignment = TextAlignment.Center,
+        };
+        _offlineText = new Microsoft.UI.Xaml.Controls.TextBlock
+        {
+            MaxWidth = 420, TextWrapping = TextWrapping.Wrap, TextAlignment = TextAlignment.Center,
+        };
+        _offlineRetry = new Microsoft.UI.Xaml.Controls.Button
+        {
+            Content = "Try again", HorizontalAlignment = HorizontalAlignment.Center,
+        };
+        _offline = BuildOfflineView();
+        _downloadText = new Microsoft.UI.Xaml.Controls.TextBlock { VerticalAlignment = VerticalAlignment.Center };
+        // ShowModelDownload writes fractions.
+        _downloadProgress = new Microsoft.UI.Xaml.Controls.ProgressBar
+        {
+            Minimum = 0, Maximum = 1, Width = 160, VerticalAlignment = VerticalAlignment.Center,
+        };
+        _downloadBar = new Microsoft.UI.Xaml.Controls.Border
+        {
+            Visibility = Visibility.Collapsed,
+            BorderThickness = new Thickness(1),
+            CornerRadius = new CornerRadius(8),
+            Padding = new Thickness(16, 10, 16, 10),
+            Margin = new Thickness(0, 0, 0, 24),
+            HorizontalAlignment = HorizontalAlignment.Center,
+            VerticalAlignment = VerticalAlignment.Bottom,
+        };
+        BuildDownloadBar();
+        _root = new Microsoft.UI.Xaml.Controls.Grid { Children = { _web, _offline, _downloadBar } };
+        _root.KeyDown += OnWindowKeyDown;
+        Content = _root;
+        // The tray icon is the carp's home.
+        Animator = new SummonAnimator(() => _app.TrayIconRect);
+        ConfigureWindow();
+        // The host's own shortcuts work before the page sends its commands.
+        RebuildAccelerators();
+        _ = InitializeWebAsync();
+    }
+
     void ConfigureWindow()
     {
         var appWindow = AppWindow;
