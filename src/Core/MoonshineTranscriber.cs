@@ -134,7 +134,7 @@ public sealed class MoonshineTranscriber : IDisposable
     /// <summary>Loads the models (plus, with speakers on, the diarization model). Slow; runs on a
     /// worker thread. A no-op when the engine is already loaded;
     /// <paramref name="generation"/> guards late completions (see <see cref="UnloadIfIdle"/>).</summary>
-    public async Task LoadAsync(string modelDir, string speakersDir, bool speakers, int? generation = null)
+    public async Task LoadAsync(string modelDir, string? speakersDir, bool speakers, int? generation = null)
     {
         string key = Key(speakers);
         if (IsLoaded(speakers)) return;
@@ -177,7 +177,7 @@ public sealed class MoonshineTranscriber : IDisposable
 
     /// <summary>Loads the engine for <paramref name="speakers"/> (and drops a different one) so a
     /// later recording starts without the load delay. Fire and forget; never starts while recording.</summary>
-    public void Warm(string modelDir, string speakersDir, bool speakers)
+    public void Warm(string modelDir, string? speakersDir, bool speakers)
     {
         int gen;
         lock (_gate)
@@ -202,7 +202,7 @@ public sealed class MoonshineTranscriber : IDisposable
     /// Makes sure exactly the wanted engines exist and drops the rest (only while no recording
     /// is running). Returns whether speaker identification is available.
     /// </summary>
-    public async Task<bool> PrepareAsync(string modelDir, string speakersDir, ISet<bool> speakers)
+    public async Task<bool> PrepareAsync(string modelDir, string? speakersDir, ISet<bool> speakers)
     {
         bool spkOk = speakersDir != null;
         var wanted = speakers.Select(s => Key(s && spkOk)).ToHashSet();
