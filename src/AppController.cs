@@ -254,12 +254,12 @@ internal sealed class AppController
         var remove = await Dialogs.ConfirmAsync(Main.Content.XamlRoot,
             "FenlaTor now captures system audio itself",
             "You no longer need the separate FenlaTor Audio Helper: FenlaTor for Windows captures meetings and serves FenlaTor in your browser while it runs. Remove FenlaTor Audio Helper? It goes to the Recycle Bin.",
-            removeLabel: "Remove It", destructive: false, cancelLabel: "Keep It");
+            confirmLabel: "Remove It", danger: false, cancelLabel: "Keep It");
         // Only a result of false counts as failure; any other result from the removal shows no
         // alert.
         if (remove && Helper.RemoveStandaloneHelper(path) == false)
             await Dialogs.AlertAsync(Main.Content.XamlRoot, "Couldn't remove the Audio Helper",
-                "Delete it yourself from " + System.IO.Path.GetDirectoryName(path) + ".", danger: true);
+                "Delete it yourself from " + System.IO.Path.GetDirectoryName(path) + ".", error: true);
     }
 
     /// <summary>
@@ -280,7 +280,7 @@ internal sealed class AppController
             "Turn on notifications?",
             "FenlaTor lets you know when a Zoom, Teams or Google Meet call starts, so one click captures it, and when a meeting's summary is ready.\n\n" +
             "Windows has them turned off for FenlaTor: turn FenlaTor on in Settings → System → Notifications.",
-            removeLabel: "Open Settings", destructive: false, cancelLabel: "Not Now");
+            confirmLabel: "Open Settings", danger: false, cancelLabel: "Not Now");
         if (open) Notifier.OpenSystemSettings();
     }
     private bool _helperOfferPending;
@@ -637,7 +637,7 @@ internal sealed class AppController
             if (!await Dialogs.ConfirmAsync(Main.Content.XamlRoot,
                 "A meeting is being captured",
                 "Quitting stops the capture. The transcript so far is saved.",
-                removeLabel: "Quit", destructive: true, cancelLabel: "Cancel")) return;
+                confirmLabel: "Quit", danger: true, cancelLabel: "Cancel")) return;
         }
 
         Log.Write("Quitting");

@@ -180,7 +180,7 @@ internal sealed class SelfTest {
             // Ctrl+[ by real keystrokes, once the window is in front.
             var before = main.State.Route?.Date;
             // Real keystrokes go to whichever window is in front, so the app is summoned first.
-            main.Summon(force: false);
+            main.Summon();
             await Task.Delay(500);          // let SetForegroundWindow land
             // Windows may refuse to bring the window forward. Pressing keys then would type into
             // another program, so the check is skipped instead.
@@ -209,7 +209,7 @@ internal sealed class SelfTest {
         await Task.Delay(400);
         // Background means the AppWindow is hidden, not minimised.
         Check("sent to the background", !main.AppWindow.IsVisible);
-        main.Summon(force: false);
+        main.Summon();
         await Task.Delay(600);
         // After summoning, the window must be both visible and not iconic.
         Check("summoned", main.AppWindow.IsVisible && !Win32.IsIconic(main.Hwnd));
@@ -221,7 +221,7 @@ internal sealed class SelfTest {
         // hidden background state above.
         Check("minimise keeps the taskbar button", main.AppWindow.IsVisible && Win32.IsIconic(main.Hwnd));
         // Summon has to bring the window back from the minimised state as well.
-        main.Summon(force: false);
+        main.Summon();
         await Task.Delay(600);
         Info("in front after summoning", main.IsInFront ? "yes" : "no (Windows' foreground lock: started from a program in the background?)");
 
@@ -294,7 +294,7 @@ internal sealed class SelfTest {
         _app.Pill.Update(recording);
         await Task.Delay(400);            // let the window paint once
         var summary = _app.Pill.Summary;
-        Check("pill shows while recording", summary.Shown && summary.Recording, $"{summary.Item2}, {summary.Meters} meters, {string.Join("/", summary.Buttons)}");
+        Check("pill shows while recording", summary.Shown && summary.OnTop, $"{summary.Item2}, {summary.Meters} meters, {string.Join("/", summary.Buttons)}");
         Check("pill buttons", summary.Buttons is ["Transcript", "Pause", "Stop"]);
         Check("pill: the carp (shows FenlaTor)", summary.Carp);
         Check("the capturing notification-area icon ships", File.Exists(AppConfig.CapturingIconPath));
@@ -361,7 +361,7 @@ internal sealed class SelfTest {
                   && Math.Abs(g.Right - asked.Right) <= 1 && Math.Abs(g.Bottom - asked.Bottom) <= 1,
                   got is { } f ? $"asked {asked.X},{asked.Y} {asked.Width}x{asked.Height}, got {f.Left},{f.Top} {f.Right - f.Left}x{f.Bottom - f.Top}" : "no frame");
             // While the outline is up it shows where the window will go.
-            SnapPreview.Show(asked, main.Hwnd, increment: false);
+            SnapPreview.Show(asked, main.Hwnd, fade: false);
             await Task.Delay(100);
             Check("snap outline shows where", SnapPreview.Visible && SnapPreview.Rect == asked);
             SnapPreview.Hide();
@@ -509,7 +509,7 @@ internal sealed class SelfTest {
               $"{main.Animator.LastFrames} frames in {main.Animator.LastSeconds:F2} s ({main.Animator.LastFrames / Math.Max(0.01, main.Animator.LastSeconds):F0} fps)");
 
         await Task.Delay(500);
-        main.Summon(force: false);
+        main.Summon();
         // Checked straight after Summon with no wait: the window must be visible before the film
         // finishes.
         Check("arrives: the window is shown at once", main.AppWindow.IsVisible);

@@ -284,7 +284,7 @@ internal sealed class RecordingPill : Window
 	}
 
 	// structured summary of what's on the pill for tests / dump
-	public (bool visible, string time, string line, string[] actions, int meters, bool alwaysOnTop, bool logoVisible) Summary
+	public (bool Shown, string Time, string Status, string[] Buttons, int Meters, bool OnTop, bool Carp) Summary
 	{
 		get
 		{

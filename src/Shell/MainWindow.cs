@@ -138,7 +138,7 @@ sealed class MainWindow : Window, IBridgeHandler
             if (_app.IsQuitting) return;
             e.Cancel = true;
             if (Preferences.Shared.KeepInTray) SendToBackground();
-            else _ = _app.QuitAsync(pageSaysYes: false);
+            else _ = _app.QuitAsync(force: false);
         };
 
         Activated += (_, e) =>
@@ -200,7 +200,7 @@ sealed class MainWindow : Window, IBridgeHandler
     }
 
     // (background, title foreground) of the offline view.
-    public (Windows.UI.Color Background, Windows.UI.Color Title) OfflineColors
+    public (Windows.UI.Color Background, Windows.UI.Color Foreground) OfflineColors
         => (((SolidColorBrush)_offline.Background).Color, ((SolidColorBrush)_offlineTitle.Foreground).Color);
 
     /// <summary>
@@ -406,7 +406,7 @@ sealed class MainWindow : Window, IBridgeHandler
             // Help videos come from a custom scheme that only the app origin may read.
             var scheme = new CoreWebView2CustomSchemeRegistration("fenlator-help")
             {
-                TreatAsSecure = true,
+                TreatAsSecure = 1,
                 HasAuthorityComponent = true,
             };
             // Only the app origin may read this scheme from the page.
@@ -544,7 +544,7 @@ sealed class MainWindow : Window, IBridgeHandler
     {
         // URIs that cannot be parsed are always cancelled.
         if (!Uri.TryCreate(e.Uri, UriKind.Absolute, out var uri)) { e.Cancel = true; return; }
-        var decision = NavigationPolicy.Decide(uri, isTopLevel: true, AppConfig.AppOrigin);
+        var decision = NavigationPolicy.Decide(uri, isMainFrame: true, AppConfig.AppOrigin);
         if (decision == NavigationDecision.OpenExternally)
         {
             e.Cancel = true;
@@ -566,7 +566,7 @@ sealed class MainWindow : Window, IBridgeHandler
     void OnFrameNavigationStarting(CoreWebView2 sender, CoreWebView2NavigationStartingEventArgs e)
     {
         if (!Uri.TryCreate(e.Uri, UriKind.Absolute, out var uri) ||
-            NavigationPolicy.Decide(uri, isTopLevel: false, AppConfig.AppOrigin) != NavigationDecision.Allow)
+            NavigationPolicy.Decide(uri, isMainFrame: false, AppConfig.AppOrigin) != NavigationDecision.Allow)
             e.Cancel = true;
     }
 
@@ -1062,7 +1062,7 @@ sealed class MainWindow : Window, IBridgeHandler
                 break;
             case "window.drag":
                 if (IsFullScreen) break;
-                WindowDrag.Begin(AppWindow, SaveBoundsSoon, started: true);
+                WindowDrag.Begin(AppWindow, SaveBoundsSoon, snap: true);
                 break;
             case "window.doubleClick":
                 if (IsFullScreen) break;

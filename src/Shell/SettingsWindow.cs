@@ -6,6 +6,7 @@ using Microsoft.UI.Dispatching;
 using Microsoft.UI.Windowing;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Automation;
+using Microsoft.UI.Xaml.Automation.Peers;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
 using Windows.System;
@@ -181,7 +182,7 @@ internal sealed class SettingsWindow : Window
             Refresh();
         };
         _modelButton.Click += (_, _) => ModelButtonAsync();
-        _checkUpdates.Click += (_, _) => _app.Updater.CheckAsync(userInitiated: true);
+        _checkUpdates.Click += (_, _) => _app.Updater.CheckAsync(byPerson: true);
         _restartUpdate.Click += (_, _) => _app.RestartToUpdateAsync();
 
         var page = new StackPanel { Spacing = 16 };
@@ -387,7 +388,7 @@ internal sealed class SettingsWindow : Window
             if (_app.Audio.InMeeting)
             {
                 await Dialogs.AlertAsync(Content.XamlRoot, "A meeting is being captured",
-                    "Remove More Accurate after the meeting.", fail: false);
+                    "Remove More Accurate after the meeting.", error: false);
                 return;
             }
             // The confirmation says what meetings fall back to once More Accurate is removed.
@@ -398,7 +399,7 @@ internal sealed class SettingsWindow : Window
                 $"It frees about {Megabytes(store.ParakeetBytes)}. {keeps} " +
                 "More Accurate isn't downloaded again by itself: download it " +
                 "here or in FenlaTor's Settings → Meeting Capture.",
-                action: "Remove", destructive: true, close: "Cancel");
+                confirmLabel: "Remove", danger: true, cancelLabel: "Cancel");
             if (!ok) return;
             try
             {
@@ -409,15 +410,15 @@ internal sealed class SettingsWindow : Window
             }
             catch (Exception e)
             {
-                await Dialogs.AlertAsync(Content.XamlRoot, "Couldn't remove More Accurate", e.Message, fail: true);
+                await Dialogs.AlertAsync(Content.XamlRoot, "Couldn't remove More Accurate", e.Message, error: true);
             }
             // Refreshes whether removal worked or failed, so the text matches what is actually on
             // disk.
             Refresh();
             return;
         }
-        // forcePrompt is passed because the user asked for the download from here.
-        ModelAutoDownload.Shared.Start(DispatcherQueue, forcePrompt: true);
+        // byPerson is passed because the user asked for the download from here.
+        ModelAutoDownload.Shared.Start(DispatcherQueue, byPerson: true);
         Refresh();
     }
 

@@ -38,7 +38,7 @@ internal sealed class TransparentBackdrop : SystemBackdrop {
 	/// <summary>Creates a system dispatcher queue on the current thread if it has none; the system compositor needs one.</summary>
 	private static void EnsureSystemDispatcherQueue() {
 		// A nonzero controller means one was already made here, so a second is not created.
-		if (DispatcherQueue.GetForCurrentThread() is not null || _queueController != 0) {
+		if (Windows.System.DispatcherQueue.GetForCurrentThread() is not null || _queueController != 0) {
 			return;
 		}
 
