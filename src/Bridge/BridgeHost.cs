@@ -53,7 +53,7 @@ internal sealed class BridgeHost
     private bool SourceAllowed(string source)
     {
         var url = WebOrigin.From(source);
-        return AppConfig.OriginRules.BridgeAllowed(url, feedbackDownloading: true);
+        return AppConfig.OriginRules.BridgeAllowed(url, isMainFrame: true);
     }
 
     private void OnWebMessage(CoreWebView2 sender, CoreWebView2WebMessageReceivedEventArgs e)
@@ -305,4 +305,17 @@ internal sealed class BridgeFailure : Exception
 {
     public BridgeFailure(string code) : base(code) => Code = code;
     public string Code { get; }
+}
+
+/// <summary>
+/// What the bridge hands page requests and events to; MainWindow implements it, so the bridge
+/// needs no knowledge of windows. TrayIconRect is part of it because MainWindow implements it
+/// explicitly (the notification-area icon's place, the carp's home).
+/// </summary>
+internal interface IBridgeHandler
+{
+    /// <summary>The result is the reply's payload.</summary>
+    Task<JsonObject> HandleRequestAsync(BridgeHost host, BridgeMessage message);
+    void HandleEvent(BridgeHost host, BridgeMessage message);
+    FenlaTor.Native.Win32.RECT? TrayIconRect { get; }
 }

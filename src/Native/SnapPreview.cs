@@ -183,3 +183,10 @@ internal static class SnapPreview
     [DllImport("gdi32.dll")] private static extern bool DeleteObject(nint obj);
     [DllImport("gdi32.dll")] private static extern bool RoundRect(nint dc, int left, int top, int right, int bottom, int w, int h);
 }
+
+/// <summary>The window geometry the snap preview imitates, so the outline matches the window it stands for.</summary>
+internal static class Snap
+{
+    /// <summary>The Windows 11 window corner radius, in device-independent pixels.</summary>
+    public const int CornerRadius = 8;
+}

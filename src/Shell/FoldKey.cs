@@ -64,3 +64,9 @@ internal sealed class FoldKey<T>(Action<T> set, T[] values, double[] times, Ease
 		}
 	}
 }
+
+/// <summary>One animated property; the stage drives every one from a single clock, so each only needs the time.</summary>
+internal interface IAnim {
+	/// <summary>t is seconds since the run began; each applies its own delay.</summary>
+	void Apply(double t);
+}
