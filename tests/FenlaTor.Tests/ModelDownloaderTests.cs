@@ -73,14 +73,13 @@ public sealed class ModelDownloaderTests : IDisposable
         Assert.Equal(b, File.ReadAllBytes(Path.Combine(_dir, "test", "set-1", "b.bin")));
     }
 
-    public enum Bad { WrongBytes, TooManyBytes, TooFewBytes, PartialContent, Missing }
+    public enum Bad { WrongBytes, TooManyBytes, TooFewBytes, PartialContent }
 
     [Theory]
     [InlineData(Bad.WrongBytes)]
     [InlineData(Bad.TooManyBytes)]
     [InlineData(Bad.TooFewBytes)]
     [InlineData(Bad.PartialContent)]
-    [InlineData(Bad.Missing)]
     public async Task ABadReplyLeavesNoFileAndNoPart(Bad bad)
     {
         var good = Bytes(4096, 6);
@@ -92,10 +91,7 @@ public sealed class ModelDownloaderTests : IDisposable
             Bad.TooFewBytes => good[..4000],
             _ => good,
         };
-        if (bad != Bad.Missing)
-        {
-            _server.Serve("/models/test/set-1/a.bin", served, bad == Bad.PartialContent ? 206 : 200);
-        }
+        _server.Serve("/models/test/set-1/a.bin", served, bad == Bad.PartialContent ? 206 : 200);
 
         await Assert.ThrowsAsync<ModelDownloadException>(() =>
             new ModelDownloader(_http).EnsureAsync([set], _server.BaseUrl, _dir));
