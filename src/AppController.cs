@@ -498,7 +498,7 @@ internal sealed class AppController
             TaskbarOverlay = TaskBadge.Text(_badgeCount, Preferences.Shared.TaskbarBadge, false);
             // No badge text gives a zero handle, which takes the overlay away.
             nint icon = TaskbarOverlay is { } text
-                ? BadgeIcon.For(text, Win32.GetSystemMetrics(SM_CXSMICON)) : 0;
+                ? BadgeIcon.For(text, Win32.GetSystemMetrics(Win32.SM_CXSMICON)) : 0;
             Win32.SetTaskbarOverlayIcon(Main.Hwnd, icon, TaskBadge.Description(_badgeCount));
         }
     }

@@ -1,3 +1,4 @@
+using Microsoft.UI.Windowing;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
@@ -14,6 +15,18 @@ internal sealed class OverlayWindow : Window {
 	public double Scale { get; private set; }
 
 	public nint Hwnd => WinRT.Interop.WindowNative.GetWindowHandle(this);
+
+	/// <summary>A bare, see-through canvas over the screen: no frame, no Alt-Tab entry, and
+	/// clicks and focus pass to the windows beneath while the animation plays.</summary>
+	public OverlayWindow() {
+		Root = new Canvas();
+		Content = Root;
+		SystemBackdrop = new TransparentBackdrop();
+		AppWindow.IsShownInSwitchers = false;
+		if (AppWindow.Presenter is OverlappedPresenter p) { p.SetBorderAndTitleBar(false, false); p.IsResizable = false; }
+		Win32.MakeToolWindow(Hwnd, true);
+		Win32.ClickThrough(Hwnd);
+	}
 
 	/// <summary>Moves and sizes the window to the bounds and reads its scale.</summary>
 	public void Place(RectInt32 bounds) {
