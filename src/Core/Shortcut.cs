@@ -101,7 +101,7 @@ public sealed record Shortcut(string Key, KeyModifiers Modifiers)
         if (key.Length == 1 && key[0] is >= '0' and <= '9') return key[0];
         // Example: "f5" gives 0x70 + 5 - 1 = 0x74; "f0", "f25" and "f05"-style three-character
         // misses fall outside 1–24 and give null.
-        if (key.Length is 2 or 3 && key[0] == 'f' && int.TryParse(key.AsSpan(1),
+        if (key.Length is 2 or 3 && key[0] == 'f' && key[1] != '0' && int.TryParse(key.AsSpan(1),
             NumberStyles.None, CultureInfo.InvariantCulture, out int fn) && fn is >= 1 and <= 24)
             return 0x70 + fn - 1;
         return null;
