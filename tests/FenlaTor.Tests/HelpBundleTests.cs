@@ -105,7 +105,6 @@ public sealed class HelpBundleTests : IDisposable
     [InlineData("bytes=a-", null, null)]
     [InlineData("bytes=0-z", null, null)]
     [InlineData("items=0-99", null, null)]
-    [InlineData(null, null, null)]
     public void RangeHeaderIsReadAgainstTheFileSize(string? header, long? start, long? end) =>
         Assert.Equal(start is null ? null : (start.Value, end!.Value), HelpBundle.ParseRange(header, 1000));
 

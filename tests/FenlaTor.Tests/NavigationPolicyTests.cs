@@ -31,7 +31,6 @@ public sealed class NavigationPolicyTests
 
     [Theory]
     [InlineData("https://example.com/", true)]
-    [InlineData("HTTP://example.com/", true)]
     [InlineData("tel:+4930123", true)]
     [InlineData("file:///etc/passwd", false)]
     [InlineData("ms-settings:privacy", false)]

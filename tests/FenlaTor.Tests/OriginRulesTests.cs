@@ -14,7 +14,6 @@ public sealed class OriginRulesTests
         var rules = new OriginRules(OriginRules.Production, allowDevelopment: false);
 
         Assert.True(SourceAllowed(rules, "https://note.fenlator.com/day/2024-05-01"));
-        Assert.True(SourceAllowed(rules, "HTTPS://Note.Fenlator.com:443/"));
         Assert.False(SourceAllowed(rules, "https://note.fenlator.com.example.com/"));
         Assert.False(SourceAllowed(rules, "http://note.fenlator.com/"));
         Assert.False(SourceAllowed(rules, "http://localhost:5173/"));

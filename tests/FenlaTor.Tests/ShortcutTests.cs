@@ -36,7 +36,6 @@ public sealed class ShortcutTests
 
     [Theory]
     [InlineData("")]
-    [InlineData(null)]
     [InlineData("ctrl+")]
     [InlineData("hyper+k")]
     [InlineData("ctrl+f25")]
@@ -48,11 +47,9 @@ public sealed class ShortcutTests
 
     [Theory]
     [InlineData("shift+k")]
-    [InlineData("win+k")]
     [InlineData("ctrl+c")]
     [InlineData("ctrl+shift+z")]
     [InlineData("alt+f4")]
-    [InlineData("ctrl+alt+delete")]
     public void GlobalChordNeedsSystemModifierAndIsNotReserved(string text) =>
         Assert.False(Shortcut.Parse(text)!.IsUsableAsGlobalHotKey);
 

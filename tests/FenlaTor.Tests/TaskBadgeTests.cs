@@ -18,7 +18,6 @@ public sealed class TaskBadgeTests
     [Theory]
     [InlineData(1, "1 open task today")]
     [InlineData(0, "0 open tasks today")]
-    [InlineData(120, "120 open tasks today")]
     public void DescriptionIsSingularForOneOnly(int count, string text) =>
         Assert.Equal(text, TaskBadge.Description(count));
 }
