@@ -376,7 +376,7 @@ internal sealed class MeetingAudio : IDisposable
         var choice = m.Bool("speechChoice") == true ? m.String("model") : null;
         // Resolve here just as prepare does so a late-prepared page's warmed model is the one its
         // streams will ask for: unresolvable ids leave what is already loaded standing.
-        if (SpeechLibrary.Shared.MeetingModel(choice) is not (var model, _, true)) return;
+        if (SpeechLibrary.Shared.MeetingModel(choice) is not (var model, _, false)) return;
         var store = ModelStore.Shared;
         if (SpeechModels.IsParakeet(model))
         {

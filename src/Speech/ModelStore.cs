@@ -134,7 +134,7 @@ internal sealed class ModelStore
 
     /// Downloads what a choice needs; ones that arrive on the installer are skipped.
     public async Task DownloadAsync(string id, string baseUrl, IProgress<double>? progress,
-        CancellationToken ct)
+        CancellationToken ct = default)
     {
         var downloader = new ModelDownloader(Http);
         switch (id)

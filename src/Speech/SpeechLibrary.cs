@@ -57,8 +57,8 @@ internal sealed class SpeechLibrary
         Log.Write("Speech model chosen: " + id + (option.Installed ? "" : " (not downloaded yet)"));
     }
 
-    /// (backend, recommended, english) for a meeting, or null when nothing can transcribe.
-    public (string backend, bool recommended, bool english)? MeetingModel(string? requested) =>
+    /// (model id, fell back to another, must download first) for a meeting, or null when nothing can transcribe.
+    public (string id, bool fellBack, bool download)? MeetingModel(string? requested) =>
         FenlaTor.Core.SpeechChoice.MeetingModel(requested, Saved, Options);
 
     public bool IsDownloading(string id) => _tasks.ContainsKey(id);
