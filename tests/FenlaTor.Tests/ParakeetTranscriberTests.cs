@@ -40,6 +40,19 @@ public sealed class ParakeetTranscriberTests(ParakeetTranscriberTests.Models mod
     }
 
     [Fact]
+    public void RecognizerTimesPiecesByEncoderColumn()
+    {
+        using var recognizer = ParakeetRecognizer.Load(models.Dir);
+
+        var result = recognizer.Transcribe(Join(Silence(1), Tone(1)));
+
+        // The tone starts in column 12 (0.96 s); "hello" holds the column, "world" moves on.
+        Assert.Equal("hello world", result.Text);
+        Assert.Equal([(" hello", 0.96), (" world", 0.96)], result.Tokens.Select(t => (t.Text, Math.Round(t.Time, 2))));
+        Assert.Equal("", recognizer.Transcribe(Tone(0.09)).Text);
+    }
+
+    [Fact]
     public void TwoVoicesGiveTwoTilingTurnsWithOppositeFingerprints()
     {
         using var speakers = SpeakerModels.Load(models.Dir);
