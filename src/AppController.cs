@@ -163,7 +163,7 @@ internal sealed class AppController
 
         // FenlaTor for Windows captures meetings itself; the standalone helper,
         // which listens on the same port, is the fallback, not the rival.
-        Helper.StartIfPossible(defer: AppConfig.Launch.SelfTest != null
+        Helper.StartIfPossible(ignoringStandalone: AppConfig.Launch.SelfTest != null
                                && Preferences.Shared.HelperPort != 52849);
 
         // Offer to look out for calls starting — a tray reminder and, if asked,

@@ -19,6 +19,7 @@ internal sealed class HelperService : IDisposable {
     HelperServer? _server;
     readonly System.Threading.Timer _watch;
     bool _standaloneWasRunning;     // ownership transition, checked every 10 s in both directions
+    bool _ignoringStandalone;       // the last start was told to ignore it, so the watch leaves the server be
 
     public HelperStatus Status { get; private set; } = new(false, null, 0, null, null);
     public event Action? Changed;
@@ -27,7 +28,7 @@ internal sealed class HelperService : IDisposable {
         bool standalone = StandaloneHelperRunning;
         // Only a change in the standalone helper's presence acts; a steady state leaves the server
         // as it is, so a stopped or disabled server isn't restarted each tick.
-        if (standalone == _standaloneWasRunning) return;
+        if (_ignoringStandalone || standalone == _standaloneWasRunning) return;
         _standaloneWasRunning = standalone;
         if (standalone) Stop(); else StartIfPossible();
     }, null, TimeSpan.FromSeconds(10), TimeSpan.FromSeconds(10));
@@ -59,6 +60,7 @@ internal sealed class HelperService : IDisposable {
 
     public void StartIfPossible(bool ignoringStandalone = false) {
         lock (this) {
+            _ignoringStandalone = ignoringStandalone;
             // With serving turned off, any running server is stopped as well as none started.
             if (!Preferences.Shared.ServeBrowsers) { StopLocked(); return; }
             // A running standalone helper serves browsers; this server steps aside for it.

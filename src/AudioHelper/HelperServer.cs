@@ -179,6 +179,7 @@ public sealed class HelperServer : IDisposable
         UpdateClientCount();
         Log.Write("Client connected (" + client.Origin + ")");
         client.StartSender();
+        client.SendJson(new { type = "hello", product = _host.Product, version = _host.Version });
 
         try
         {
