@@ -15,7 +15,7 @@ namespace FenlaTor.Tests;
 public sealed class HelperServerTests : IDisposable
 {
     private const string Page = "https://note.fenlator.com";
-    private readonly int _port = FreePort();
+    private readonly int _port = Loopback.FreePort();
     private readonly SystemAudioStandIn _source = new();
     private readonly HelperServer _server;
     private readonly CancellationTokenSource _timeout = new(TimeSpan.FromSeconds(10));
@@ -124,7 +124,7 @@ public sealed class HelperServerTests : IDisposable
     [Fact]
     public async Task AFailedStartReportsTheCodeAndHoldsNothing()
     {
-        var port = FreePort();
+        var port = Loopback.FreePort();
         using var server = Serve(new SystemAudioStandIn(Path.Combine(Path.GetTempPath(), "no-such.wav")), port);
         using var ws = await OpenPastHello(port);
         await Say(ws, """{"type":"start"}""");
@@ -204,15 +204,6 @@ public sealed class HelperServerTests : IDisposable
             message.Write(buffer, 0, result.Count);
         } while (!result.EndOfMessage);
         return (result.MessageType, message.ToArray());
-    }
-
-    private static int FreePort()
-    {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        return port;
     }
 
     private static void Until(Func<bool> done)

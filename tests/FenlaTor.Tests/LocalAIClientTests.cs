@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Text.Json.Nodes;
 using FenlaTor.Core;
@@ -65,7 +64,7 @@ public sealed class LocalAIClientTests : IDisposable
     [Fact]
     public async Task ARefusedConnectionIsUnreachable()
     {
-        var url = "http://127.0.0.1:" + ModelServer.FreePort();
+        var url = "http://127.0.0.1:" + Loopback.FreePort();
 
         var failure = await Assert.ThrowsAsync<LocalAIFailure>(() =>
             _client.CompleteAsync(url, "echo", "hi", 1, TimeSpan.FromSeconds(5), null));
@@ -106,22 +105,13 @@ public sealed class LocalAIClientTests : IDisposable
         private readonly HttpListener _listener = new();
         private readonly CancellationTokenSource _stop = new();
 
-        public string Url { get; } = "http://127.0.0.1:" + FreePort();
+        public string Url { get; } = "http://127.0.0.1:" + Loopback.FreePort();
 
         public ModelServer()
         {
             _listener.Prefixes.Add(Url + "/");
             _listener.Start();
             _ = ServeAsync();
-        }
-
-        public static int FreePort()
-        {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            return port;
         }
 
         private async Task ServeAsync()

@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using FenlaTor.Core;
 
@@ -180,10 +179,7 @@ public sealed class ModelDownloaderTests : IDisposable
 
         public ModelServer()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            var port = Loopback.FreePort();
             _listener.Prefixes.Add($"http://127.0.0.1:{port}/");
             _listener.Start();
             BaseUrl = $"http://127.0.0.1:{port}/models";
