@@ -78,7 +78,8 @@ public sealed class LocalAIClient : IDisposable
                 && message["content"] is JsonValue content
                 && content.TryGetValue<string>(out var s) ? s : null;
         }
-        catch (JsonException)
+        // A choice that is not an object throws InvalidOperationException when it is indexed.
+        catch (Exception e) when (e is JsonException or InvalidOperationException)
         {
             throw Fail("bad_response");
         }
@@ -94,7 +95,8 @@ public sealed class LocalAIClient : IDisposable
 
     /// <summary>
     /// The url itself when it already names the chat-completions endpoint, otherwise that endpoint
-    /// under its path; null unless it is an absolute http or https url.
+    /// under its path, where a path that ends in /v1 (the form local servers give) names its v1
+    /// part itself; null unless it is an absolute http or https url.
     /// </summary>
     private static Uri? EndpointOf(string url)
     {
@@ -103,7 +105,10 @@ public sealed class LocalAIClient : IDisposable
         var path = uri.AbsolutePath.TrimEnd('/');
         return path.EndsWith("/chat/completions", StringComparison.Ordinal)
             ? uri
-            : new UriBuilder(uri) { Path = path + Endpoint }.Uri;
+            : new UriBuilder(uri)
+            {
+                Path = (path.EndsWith("/v1", StringComparison.Ordinal) ? path[..^3] : path) + Endpoint,
+            }.Uri;
     }
 
     private LocalAIFailure Fail(string reason)

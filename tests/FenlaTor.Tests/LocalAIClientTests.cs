@@ -37,6 +37,7 @@ public sealed class LocalAIClientTests : IDisposable
     [Theory]
     [InlineData("/proxy/v1/chat/completions", "/proxy/v1/chat/completions")]
     [InlineData("/base/", "/base/v1/chat/completions")]
+    [InlineData("/v1", "/v1/chat/completions")]
     public async Task TheEndpointIsAddedUnlessTheUrlNamesIt(string path, string expected) =>
         Assert.EndsWith("|" + expected, await Complete("echo", path: path));
 
@@ -44,6 +45,7 @@ public sealed class LocalAIClientTests : IDisposable
     [InlineData("401", "key_rejected")]
     [InlineData("500", "http_500")]
     [InlineData("not-json", "bad_response")]
+    [InlineData("not-object", "bad_response")]
     [InlineData("no-choices", "empty_answer")]
     [InlineData("blank", "empty_answer")]
     public async Task ServerFailuresBecomeLocalAIFailure(string model, string reason)
@@ -134,6 +136,7 @@ public sealed class LocalAIClientTests : IDisposable
                 "401" or "500" => (int.Parse(model), """{"error":"no"}"""),
                 "not-json" => (200, "<html>model server</html>"),
                 "no-choices" => (200, """{"choices":[]}"""),
+                "not-object" => (200, """{"choices":[42]}"""),
                 "blank" => (200, Reply(" ")),
                 _ => (200, Reply(string.Join('|', model, request["messages"]![0]!["content"],
                     request["max_tokens"], context.Request.Headers["Authorization"] ?? "-",
