@@ -141,7 +141,7 @@ public sealed class BridgeMessage
         new JsonObject
         {
             ["v"] = 1, ["type"] = "reply",
-            ["id"] = id, ["ok"] = true, ["payload"] = payload ?? [],
+            ["id"] = id, ["ok"] = true, ["payload"] = payload?.DeepClone() ?? new JsonObject(),
         }.ToJsonString();
 
     /// <summary>

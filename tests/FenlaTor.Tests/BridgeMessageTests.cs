@@ -83,4 +83,15 @@ public sealed class BridgeMessageTests
         Assert.Empty(failed.Payload!);
         Assert.Null(BridgeReply.From(new JsonObject { ["type"] = "state", ["id"] = "x" }));
     }
+
+    [Fact]
+    public void AReplyMayCarryAnObjectTakenFromTheRequest()
+    {
+        var request = BridgeMessage.Parse("""{"v":1,"type":"echo","id":"e1","payload":{"data":{"k":"v"}}}""");
+
+        var reply = BridgeReply.From(JsonNode.Parse(BridgeMessage.Reply("e1", request.Object("data")))!.AsObject());
+
+        Assert.Equal("v", reply!.Payload!.Str("k"));
+        Assert.Equal("v", request.Object("data")!.Str("k"));
+    }
 }
