@@ -56,19 +56,19 @@ public static class Pcm
         while (i + 8 <= wav.Length)
         {
             var id = Encoding.ASCII.GetString(wav, i, 4);
-            var size = BitConverter.ToInt32(wav, i + 4);
+            var size = (long)BitConverter.ToUInt32(wav, i + 4);
             if (id == "data")
             {
                 // Clamped to the bytes actually present, so a truncated file yields fewer samples
                 // instead of reading past the end.
-                var avail = Math.Min(size, wav.Length - i - 8) / 2;
+                var avail = (int)Math.Min(size, wav.Length - i - 8) / 2;
                 var result = new float[avail];
                 // Dividing by 32768 maps the range -32768..32767 onto -1..about 0.99997.
                 for (var k = 0; k < avail; k++) result[k] = BitConverter.ToInt16(wav, i + 8 + k * 2) / 32768f;
                 return result;
             }
             // RIFF pads odd-length chunks to the next word boundary; size+8 alone would misalign the walk if a writer ever emits one.
-            i += 8 + size + (size & 1);
+            i = (int)Math.Min(wav.Length, i + 8 + size + (size & 1));
         }
         // With no data chunk, the result is empty rather than null.
         return [];

@@ -76,4 +76,13 @@ public sealed class PcmTests
         Assert.Equal(3, Pcm.ReadWav16(Wav(Format, ("data", data, 1000))).Length);
         Assert.Empty(Pcm.ReadWav16(Wav(Format)));
     }
+
+    [Fact]
+    public void ReadWav16TakesChunkSizesOf2To31AndUpAsUnsigned()
+    {
+        var data = Shorts(100, 200, 300);
+
+        Assert.Equal(3, Pcm.ReadWav16(Wav(Format, ("data", data, -1))).Length);
+        Assert.Empty(Pcm.ReadWav16(Wav(Format, ("LIST", data, int.MinValue), ("data", data, data.Length))));
+    }
 }
