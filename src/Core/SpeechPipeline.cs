@@ -264,9 +264,8 @@ public sealed class SpeechPipeline : IDisposable
 	{
 		_queue.CompleteAdding();
 		// The wait is bounded: a recognizer stuck past five seconds is abandoned while the
-		// background thread is still alive.
-		_worker.Join(TimeSpan.FromSeconds(5));
-		_queue.Dispose();
+		// background thread is still alive, and the queue it still drains is left undisposed.
+		if (_worker.Join(TimeSpan.FromSeconds(5))) _queue.Dispose();
 	}
 }
 

@@ -98,6 +98,32 @@ public sealed class SpeechPipelineTests
 
         Assert.Equal([null, null], _lines.Select(l => l.Speaker));
     }
+
+    [Fact]
+    public async Task DisposeLeavesADecodeSlowerThanItsWaitToDrainTheQueue()
+    {
+        using var go = new ManualResetEventSlim();
+        var pipeline = Pipeline(new SlowRecognizer(go));
+        pipeline.StartStream("me", speakers: false);
+        pipeline.AddAudio("me", Phrase);
+        var stopped = pipeline.StopStreamAsync("me");
+
+        pipeline.Dispose();
+        go.Set();
+        await stopped.WaitAsync(TimeSpan.FromSeconds(10));
+
+        Assert.Equal(["late"], _lines.Select(l => l.Text));
+    }
+
+    /// <summary>Holds each decode until released, past the five seconds Dispose waits.</summary>
+    private sealed class SlowRecognizer(ManualResetEventSlim go) : IPhraseRecognizer
+    {
+        public ParakeetResult Transcribe(float[] samples)
+        {
+            go.Wait();
+            return Words((" late", 0));
+        }
+    }
 }
 
 public sealed class PhraseSegmenterTests
