@@ -60,10 +60,11 @@ public sealed class SerialQueue : IDisposable
         _thread.Start();
     }
 
-    public void Post(Action work)
+    /// <summary>False when the queue was already disposed and the work will never run.</summary>
+    public bool Post(Action work)
     {
-        try { _work.Add(work); }
-        catch (InvalidOperationException) { /* already disposed */ }
+        try { _work.Add(work); return true; }
+        catch (InvalidOperationException) { return false; /* already disposed */ }
     }
 
     public Task Run(Action work)
@@ -71,11 +72,13 @@ public sealed class SerialQueue : IDisposable
         // Awaiters continue elsewhere, not inline on the worker thread, so they cannot stall or
         // reenter the serial queue.
         var tcs = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
-        Post(() =>
+        // Work refused by a disposed queue fails its task rather than leaving it pending forever.
+        if (!Post(() =>
         {
             try { work(); tcs.TrySetResult(); }
             catch (Exception ex) { tcs.TrySetException(ex); }
-        });
+        }))
+            tcs.TrySetException(new ObjectDisposedException(nameof(SerialQueue)));
         return tcs.Task;
     }
 
@@ -249,13 +252,16 @@ public sealed class MoonshineTranscriber : IDisposable
         return engine.Queue.Run(() =>
         {
             ActiveStream? previous;
-            // The old stream with the same id is closed on this engine's thread before the new one
-            // is created. Native calls never overlap.
+            // The old stream with the same id is closed on its own engine's thread, at once when
+            // that is this engine, before the new one is created. Native calls never overlap.
             lock (_gate) _streams.Remove(id, out previous);
-            if (previous is not null) Close(previous);
-            // Creating and starting the stream happens on the engine's queue thread.
+            if (previous is not null)
+                if (previous.Engine == engine) Close(previous); else previous.Engine.Queue.Post(() => Close(previous));
+            // Creating and starting the stream happens on the engine's queue thread; a stream that
+            // fails to start is freed.
             int handle = MoonshineNative.CreateStream(engine.Handle);
-            MoonshineNative.StartStream(engine.Handle, handle);
+            try { MoonshineNative.StartStream(engine.Handle, handle); }
+            catch { MoonshineNative.FreeStream(engine.Handle, handle); throw; }
             lock (_gate) _streams[id] = new ActiveStream(id, engine, handle);
         });
     }
@@ -347,15 +353,15 @@ public sealed class MoonshineTranscriber : IDisposable
         if (s is null) return Task.CompletedTask;
         return s.Engine.Queue.Run(() =>
         {
+            // Only the job that takes this stream out of the table stops and frees it: a second
+            // stop, or a restart that closed it meanwhile, finds it gone.
+            lock (_gate) { if (!ReferenceEquals(_streams.GetValueOrDefault(id), s)) return; _streams.Remove(id); }
             // The final Transcribe after StopStream flushes the tail that no periodic pass has
             // covered yet.
             try { MoonshineNative.StopStream(s.Engine.Handle, s.Handle); Notify(id, MoonshineNative.Transcribe(s.Engine.Handle, s.Handle)); }
             catch (MoonshineException ex) { Log?.Invoke("Stream stop failed: " + ex.Message); }
             // Freeing happens even when stop or transcribe failed.
             MoonshineNative.FreeStream(s.Engine.Handle, s.Handle);
-            // The entry is removed only if it is still this stream. A restart queued in the
-            // meantime keeps its replacement.
-            lock (_gate) { if (ReferenceEquals(_streams.GetValueOrDefault(id), s)) _streams.Remove(id); }
         });
     }
 

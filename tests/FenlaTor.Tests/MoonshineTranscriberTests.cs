@@ -76,6 +76,30 @@ public sealed class MoonshineTranscriberTests : IDisposable
         Assert.Equal(("The speech model isn't loaded", -1), (e.Message, e.Code));
     }
 
+    [Fact]
+    public async Task AStreamStoppedTwiceIsFreedOnceAndAStreamStartedBetweenRunsOn()
+    {
+        using var transcriber = new MoonshineTranscriber();
+        await transcriber.PrepareAsync(_models.CreateSubdirectory("small").FullName, null, new HashSet<bool> { false });
+        var errors = new List<string>();
+        transcriber.Error += (stream, _) => { lock (errors) errors.Add(stream); };
+        using var hold = new ManualResetEventSlim();
+        transcriber.Line += _ => hold.Wait();
+        await transcriber.StartStreamAsync("me", false);
+
+        // The first pass's line holds the engine's queue, so both stops are queued while "me" still runs.
+        transcriber.AddAudio("me", Enumerable.Range(0, Rate).Select(i => (float)(0.5 * Math.Sin(2 * Math.PI * 200 * i / Rate))).ToArray());
+        var first = transcriber.StopStreamAsync("me");
+        var them = transcriber.StartStreamAsync("them", false);
+        var second = transcriber.StopStreamAsync("me");
+        hold.Set();
+        await Task.WhenAll(first, them, second);
+        transcriber.AddAudio("them", new float[Rate / 10]);
+        await transcriber.StopStreamAsync("them");
+
+        Assert.Empty(errors);
+    }
+
     /// <summary>
     /// Runs the "them" stream over two voices (0.5 s silence, 1.5 s at 200 Hz, 1 s silence, 1 s at
     /// 400 Hz, 0.2 s silence) fed in 0.1 s chunks, and returns every line the transcriber raised.
