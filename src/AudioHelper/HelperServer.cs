@@ -175,7 +175,7 @@ public sealed class HelperServer : IDisposable
         // page backs up rather than growing memory unbounded.
         var socket = WebSocket.CreateFromStream(stream, new WebSocketCreationOptions { IsServer = true });
         var client = new Client(socket, map["origin"]);
-        lock (_clients) _clients.Add(client);
+        lock (_gate) _clients.Add(client);
         UpdateClientCount();
         Log.Write("Client connected (" + client.Origin + ")");
         client.StartSender();
