@@ -793,7 +793,8 @@ sealed class MainWindow : Window, IBridgeHandler
 
     void Reveal()
     {
-        if (_revealed) return;
+        // A page already shown by the fallback still takes its connected reveal's FirstReveal.
+        if (_revealed && (_revealedOnce || Bridge is not { Connected: true })) return;
         _revealed = true;
         _web.Opacity = 1;
         // FirstReveal fires only for a reveal with a connected bridge. The three-second fallback
