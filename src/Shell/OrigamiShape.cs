@@ -74,8 +74,9 @@ internal sealed class OrigamiShape {
 				continue;
 			}
 
-			// Only closed figures are filled, so open polylines draw as strokes alone.
-			var figure = new PathFigure { StartPoint = Flip(line[0]), IsClosed = Closed, IsFilled = Closed };
+			// Only closed figures are filled, so open polylines draw as strokes alone; a trimmed
+			// stroke stays open, with no chord from its cut end back to the start.
+			var figure = new PathFigure { StartPoint = Flip(line[0]), IsClosed = Closed && StrokeEnd >= 1, IsFilled = Closed };
 			var seg = new PolyLineSegment();
 
 			for (int i = 1; i < line.Length && left > 0; i++) {
