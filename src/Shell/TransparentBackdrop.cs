@@ -10,11 +10,11 @@ namespace FenlaTor.Shell;
 /// <summary>A system backdrop that paints a fully transparent brush.</summary>
 internal sealed class TransparentBackdrop : SystemBackdrop {
 	/// <summary>
-	/// The compositor and queue controller are shared by all instances and created once per
-	/// process.
+	/// The compositor and queue controller are shared by all instances on a thread and created
+	/// once per thread, since a compositor serves only the thread whose queue it was made on.
 	/// </summary>
-	private static Windows.UI.Composition.Compositor? _compositor;
-	private static nint _queueController;
+	[ThreadStatic] private static Windows.UI.Composition.Compositor? _compositor;
+	[ThreadStatic] private static nint _queueController;
 
 	[DllImport("CoreMessaging.dll")]
 	private static extern int CreateDispatcherQueueController(DispatcherQueueOptions options, out nint controller);
