@@ -115,11 +115,12 @@ internal sealed class ModelAutoDownload
             if (_retry is null)
             {
                 // Created once on the UI queue and reused; a one-shot 15-minute timer, restarted
-                // after each failure, so retries stay 15 minutes apart.
+                // after each failure, so retries stay 15 minutes apart. An automatic retry keeps
+                // the unmetered rule; only the person's own request retries whatever it costs.
                 _retry = _ui.CreateTimer();
                 _retry.Interval = TimeSpan.FromMinutes(15);
                 _retry.IsRepeating = false;
-                _retry.Tick += (_, _) => Download();
+                _retry.Tick += (_, _) => { if (_watching) Consider(); else Download(); };
             }
             _retry.Start();
         }
