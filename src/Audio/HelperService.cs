@@ -20,6 +20,7 @@ internal sealed class HelperService : IDisposable {
     readonly System.Threading.Timer _watch;
     bool _standaloneWasRunning;     // ownership transition, checked every 10 s in both directions
     bool _ignoringStandalone;       // the last start was told to ignore it, so the watch leaves the server be
+    bool _disposed;                 // set with the last Stop, so a tick still running starts nothing after it
 
     public HelperStatus Status { get; private set; } = new(false, null, 0, null, null);
     public event Action? Changed;
@@ -60,6 +61,7 @@ internal sealed class HelperService : IDisposable {
 
     public void StartIfPossible(bool ignoringStandalone = false) {
         lock (this) {
+            if (_disposed) return;
             _ignoringStandalone = ignoringStandalone;
             // With serving turned off, any running server is stopped as well as none started.
             if (!Preferences.Shared.ServeBrowsers) { StopLocked(); return; }
@@ -166,8 +168,9 @@ internal sealed class HelperService : IDisposable {
     }
 
     public void Dispose() {
-        // The timer is disposed first so a tick can't start the server again after Stop.
+        // The timer is disposed first, and a tick already running sees _disposed, so nothing
+        // starts the server again after Stop.
         _watch.Dispose();
-        Stop();
+        lock (this) { _disposed = true; StopLocked(); }
     }
 }
