@@ -18,6 +18,7 @@ internal sealed class Notifier(DispatcherQueue ui) {
     /// </summary>
     private readonly DispatcherQueue _ui = ui;
     private bool _registered;
+    private bool _listening;     // the click handler is attached once, however many attempts Register takes
 
     /// User clicked a toast offering to capture a meeting.
     public event Action<MeetingApp>? Capture;
@@ -37,9 +38,11 @@ internal sealed class Notifier(DispatcherQueue ui) {
         {
             var manager = AppNotificationManager.Default;
             // The handler is attached before Register so a click that arrives during registration
-            // is not lost.
-            manager.NotificationInvoked += (_, args) =>
-                _ui.TryEnqueue(() => Invoked(args.Arguments));
+            // is not lost, and only on the first attempt so a retry doesn't raise a click twice.
+            if (!_listening)
+                manager.NotificationInvoked += (_, args) =>
+                    _ui.TryEnqueue(() => Invoked(args.Arguments));
+            _listening = true;
             manager.Register("FenlaTor", new Uri(AppConfig.IconPath));
             // Stays false when registration throws; every toast method checks it and then shows
             // nothing.
