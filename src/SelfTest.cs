@@ -197,7 +197,7 @@ internal sealed class SelfTest {
             main.Navigate(new Route("today", null, null, null, null));
             // Return to today so later checks start from a known route. The result of this wait is
             // not checked.
-            await Until(() => main.State.Route?.Date != before || main.State.Route?.View == "today", 5);
+            await Until(() => main.State.Route?.Date == before || main.State.Route?.View == "today", 5);
         }
         await FeatureChecksAsync();
 
