@@ -96,8 +96,9 @@ internal sealed class Updater
     /// menu turns `byPerson` on so the person can be answered.
     public async Task CheckAsync(bool byPerson)
     {
-        if (_manager is null || _checking) return;
-        _checking = true;
+        // Taken atomically: the timer's check on a pool thread and the tray's on the UI thread
+        // can't both pass.
+        if (_manager is null || Interlocked.Exchange(ref _checking, true)) return;
         // A background check keeps the current status, so the person only sees progress they asked
         // for.
         Set(byPerson ? "Checking for updates…" : Status);
