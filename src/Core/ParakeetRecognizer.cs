@@ -40,7 +40,9 @@ public sealed class ParakeetRecognizer : IDisposable
 
     public static ParakeetRecognizer Load(string dir, SessionOptions? options = null)
     {
-        options ??= new SessionOptions { GraphOptimizationLevel = GraphOptimizationLevel.ORT_ENABLE_ALL };
+        // Options made here are disposed on leaving, once the sessions hold their own copy.
+        using var defaults = options is null ? new SessionOptions { GraphOptimizationLevel = GraphOptimizationLevel.ORT_ENABLE_ALL } : null;
+        options ??= defaults!;
         var vocab = ParseVocab(File.ReadAllText(Path.Combine(dir, "vocab.txt")));
         var preprocessor = new InferenceSession(Path.Combine(dir, "nemo128.onnx"), options);
         try

@@ -57,8 +57,10 @@ public sealed class SpeakerModels : IDisposable
 	/// <summary>One session per model, shared across every windowed call until Dispose.</summary>
 	public static SpeakerModels Load(string dir, SessionOptions? options = null)
 	{
-		// These defaults are shared by both sessions unless the caller supplies options.
-		options ??= new SessionOptions { GraphOptimizationLevel = GraphOptimizationLevel.ORT_ENABLE_ALL };
+		// These defaults are shared by both sessions unless the caller supplies options, and are
+		// disposed on leaving, once the sessions hold their own copy.
+		using var defaults = options is null ? new SessionOptions { GraphOptimizationLevel = GraphOptimizationLevel.ORT_ENABLE_ALL } : null;
+		options ??= defaults!;
 		var segmentation = new InferenceSession(Path.Combine(dir, "segmentation.ort"), options);
 		// If the embedding model fails to load, the segmentation session already opened is
 		// disposed before rethrowing.
