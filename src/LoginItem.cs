@@ -67,6 +67,8 @@ internal static class LoginItem
         if (!preferences.AddedLoginItem)
         {
             SetEnabled(true);
+            // A write that failed leaves the flag unsaved, so the next launch tries again.
+            if (!IsEnabled) return;
             preferences.AddedLoginItem = true;
             preferences.Save();
             return;
