@@ -149,8 +149,9 @@ public sealed class ParakeetTranscriber : IDisposable
     public Task StartStreamAsync(string id, bool speakers)
     {
         // Failures surface through the returned task rather than being thrown synchronously, so
-        // callers handle them in one place.
-        try { Pipeline().StartStream(id, speakers); return Task.CompletedTask; }
+        // callers handle them in one place. The stream starts under the gate, so an idle unload
+        // can't dispose the pipeline between the two calls.
+        try { lock (_gate) Pipeline().StartStream(id, speakers); return Task.CompletedTask; }
         catch (Exception e) { return Task.FromException(e); }
     }
 
@@ -225,5 +226,6 @@ public sealed class ParakeetTranscriber : IDisposable
         _speakersFailed = false;
     }
 
-    public void Dispose() { lock (_gate) ReleaseLocked(); }
+    /// <summary>Bumps the generation too, so a warm-up still loading publishes nothing afterwards.</summary>
+    public void Dispose() { lock (_gate) { _generation++; ReleaseLocked(); } }
 }
