@@ -2,7 +2,7 @@ namespace FenlaTor.Core;
 
 using System;
 
-/// <summary>Which origins may use the bridge, section 4.6.
+/// <summary>Which origins may use the bridge.
 /// Exactly the production origin, plus plain loopback http when development is allowed.</summary>
 public sealed class OriginRules
 {

@@ -1,12 +1,12 @@
 namespace FenlaTor.Core;
 
-/// <summary>Desktop-side checks on the provider sign-in a web app asked the desktop to drive
-/// (SSO.md §6). The desktop re-verifies every claim rather than trusting the web app's say-so.</summary>
+/// <summary>Desktop-side checks on the provider sign-in a web app asked the desktop to drive.
+/// The desktop re-verifies every claim rather than trusting the web app's say-so.</summary>
 public static class ProviderSignIn
 {
     public const string CallbackScheme = "fenlator";
 
-    /// <summary>The three OAuth providers (public plans, SSO.md §1). Anything else is refused,
+    /// <summary>The three OAuth providers. Anything else is refused,
     /// not patched over.</summary>
     public static readonly IReadOnlySet<string> Providers =
         new HashSet<string> { "apple", "google", "microsoft" };

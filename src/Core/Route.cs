@@ -4,7 +4,7 @@ using System;
 using System.Globalization;
 using System.Text.Json.Nodes;
 
-/// <summary>What page is showing, reported by the WebView, replayed after a reload, section 4.4.</summary>
+/// <summary>What page is showing, reported by the WebView, replayed after a reload.</summary>
 public sealed record Route(string View, string Date = null, string Tag = null, string Query = null, string Section = null)
 {
     /// <summary>null when view is missing or overlong; date, tag and section that are not well formed are dropped, a long query is cut to 500 characters.</summary>

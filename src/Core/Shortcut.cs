@@ -16,7 +16,7 @@ public enum KeyModifiers
 }
 
 /// <summary>
-/// A keyboard shortcut parsed from the web app's canonical text (SPEC.md §3.8): modifiers
+/// A keyboard shortcut parsed from the web app's canonical text: modifiers
 /// ctrl/alt/shift/win (cmd, command, control and meta alias ctrl; option and opt alias alt;
 /// super aliases win), the key lower-cased, "+" itself written as "++".
 /// A key is the "character" it produces — "-", "."/">", "tab" — so this is pure text-to-Win32:

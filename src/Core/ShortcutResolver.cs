@@ -1,7 +1,7 @@
 namespace FenlaTor.Core;
 
 /// <summary>
-/// Resolves the web app's keyboard shortcuts (SPEC.md §3.8.2): every request whose text parses
+/// Resolves the web app's keyboard shortcuts: every request whose text parses
 /// to a usable chord registers, in the requesting order (the Keyboard-section order); a chord
 /// that doesn't parse, has neither a system modifier nor a function key, is reserved by the
 /// platform, or is already claimed by an earlier request resolves to nothing.

@@ -2,7 +2,7 @@ using System.Text.Json.Nodes;
 
 namespace FenlaTor.Core;
 
-/// <summary>Defect titlebar-centered: the two strip groups are measured at runtime.</summary>
+/// <summary>The page's titlebar rect: the two strip groups are measured at runtime.</summary>
 public static class Titlebar
 {
 	/// <summary>The CSS height both strips share.</summary>

@@ -2,7 +2,7 @@ namespace FenlaTor.Core;
 
 using System;
 
-/// <summary>Scheme/Host/Port of an origin: the unit the navigation and bridge policy decides on, section 4.9.</summary>
+/// <summary>Scheme/Host/Port of an origin: the unit the navigation and bridge policy decides on.</summary>
 public sealed record WebOrigin
 {
     /// <summary>
