@@ -205,7 +205,7 @@ public static partial class MoonshineNative
         try
         {
             var pathBytes = ToUtf8z(dir);
-            var options2 = new Option[options.Count];
+            var nativeOptions = new Option[options.Count];
             for (var i = 0; i < options.Count; i++)
             {
                 // Each name and value is pinned so the pointers stored in Option stay valid while
@@ -214,14 +214,14 @@ public static partial class MoonshineNative
                 GCHandle v = GCHandle.Alloc(ToUtf8z(options[i].Value), GCHandleType.Pinned);
                 handles.Add(n);
                 handles.Add(v);
-                options2[i] = new Option { Name = n.AddrOfPinnedObject(), Value = v.AddrOfPinnedObject() };
+                nativeOptions[i] = new Option { Name = n.AddrOfPinnedObject(), Value = v.AddrOfPinnedObject() };
             }
             fixed (byte* pathP = pathBytes)
             {
-                fixed (Option* opts = options2)
+                fixed (Option* opts = nativeOptions)
                 {
                     var code = moonshine_load_transcriber_from_files(
-                        pathP, arch, options2.Length == 0 ? null : opts, (ulong)options2.Length, HeaderVersion
+                        pathP, arch, nativeOptions.Length == 0 ? null : opts, (ulong)nativeOptions.Length, HeaderVersion
                     );
                     // A non-negative result is the transcriber's handle; a negative one is an
                     // error code.
@@ -284,7 +284,7 @@ public static partial class MoonshineNative
         fixed (float* p = &samples.GetPinnableReference())
         {
             // The rate is fixed at 16000 to match the store's Rate and the capture format.
-            Check(moonshine_transcribe_add_audio_to_stream(t, s, p, (ulong)samples.Length, 16000, 0));
+            Check(moonshine_transcribe_add_audio_to_stream(t, s, p, (ulong)samples.Length, Pcm.SampleRate, 0));
         }
     }
 

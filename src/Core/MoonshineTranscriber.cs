@@ -158,7 +158,7 @@ public sealed class MoonshineTranscriber : IDisposable
                 options.Add(("diarization_model_dir", speakersDir));
             }
             var started = Stopwatch.StartNew();
-            int handle = await Task.Run(() => MoonshineNative.LoadTranscriber(modelDir, 4, options))
+            int handle = await Task.Run(() => MoonshineNative.LoadTranscriber(modelDir, SpeechModels.ArchSmallStreaming, options))
                 .ConfigureAwait(false);
             bool keep;
             lock (_gate)
@@ -280,7 +280,7 @@ public sealed class MoonshineTranscriber : IDisposable
     {
         if (samples.Length == 0) return;
         // This assumes 16 kHz mono, so 8000 samples are 0.5 s.
-        double seconds = samples.Length / 16000.0;
+        double seconds = samples.Length / (double)Pcm.SampleRate;
         ActiveStream? s;
         lock (_gate)
         {

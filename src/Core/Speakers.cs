@@ -93,7 +93,7 @@ public sealed class SpeakerModels : IDisposable
 			int n = Math.Min(samples.Length, off + Window) - off;
 			// Fewer than 6400 samples (0.4 s) decide no window. The tail stretches the last turn,
 			// or becomes one turn without a fingerprint when it is the whole buffer.
-			if (n < Math.Round(0.4 * Rate))
+			if (n < Math.Round(MinTurn * Rate))
 			{
 				// a tail too short to decide a window on still belongs to a turn
 				if (turns.Count > 0) turns[^1].End = (off + n) / (double)Rate;
@@ -221,7 +221,7 @@ public sealed class SpeakerModels : IDisposable
 		if (weightedSeconds < MinVoiced) return (null, weightedSeconds);
 
 		using var embed = _embedding.Run([
-			NamedOnnxValue.CreateFromTensor("fbank", new DenseTensor<float>(fbank, [1, frames, 80])),
+			NamedOnnxValue.CreateFromTensor("fbank", new DenseTensor<float>(fbank, [1, frames, Fbank.Bins])),
 			NamedOnnxValue.CreateFromTensor("weights", new DenseTensor<float>(weights, [1, frames]))]);
 		return (SpeakerMath.Normalize(embed.First(v => v.Name == "embedding").AsTensor<float>().ToArray()),
 			weightedSeconds);

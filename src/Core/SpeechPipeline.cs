@@ -194,10 +194,10 @@ public sealed class SpeechPipeline : IDisposable
 			else lines.Add((speaker, tokens.ToList(), turn.Start, turn.End, new List<string> { key }));
 		}
 
-		foreach (var (speaker, tokens, start, end, syncKeys) in lines)
+		foreach (var (speaker, tokens, start, end, turnKeys) in lines)
 		{
 			var text = SpeechText.Join(tokens.Select(t => t.Text));
-			if (text.Length > 0) Emit(stream, phrase.Start + start, phrase.Start + end, text, speaker, syncKeys);
+			if (text.Length > 0) Emit(stream, phrase.Start + start, phrase.Start + end, text, speaker, turnKeys);
 		}
 	}
 
