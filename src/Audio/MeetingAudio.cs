@@ -52,7 +52,7 @@ internal sealed class MeetingAudio : IDisposable
         {
             var swept = _kept.Sweep();
             if (swept.Count > 0)
-                Log.Write($"Deleted {swept.Count} meeting(s) kept over {30} days");
+                Log.Write($"Deleted {swept.Count} meeting(s) kept over {MeetingAudioStore.KeepDays} days");
         });
         _capture.FrameReady += OnSystemFrame;
         _capture.Failed += message =>
@@ -192,7 +192,7 @@ internal sealed class MeetingAudio : IDisposable
                 return true;
             case "transcribe.pause":
                 if (!ReferenceEquals(_owner, host) || _paused) return true;
-                AddAudio("them", new float[16000]);   // one second of silence at the pause
+                AddAudio("them", new float[Pcm.SampleRate]);   // one second of silence at the pause
                 _paused = true;
                 return true;
             case "transcribe.resume":
@@ -277,10 +277,10 @@ internal sealed class MeetingAudio : IDisposable
                         f => Progress("download", f));
                 var ready = _parakeet.IsLoaded;
                 Progress("load", 0);
-                var hasSpeakers = store.ParakeetSpeakersInstalled
+                var parakeetSpeakersDir = store.ParakeetSpeakersInstalled
                     ? store.DirectoryFor(SpeechModels.Speakers) : null;
                 var loaded = await _parakeet.LoadAsync(store.DirectoryFor(SpeechModels.Parakeet),
-                    hasSpeakers, speakers.Contains(true));
+                    parakeetSpeakersDir, speakers.Contains(true));
                 Progress("load", 1);
                 return PreparedPayload(ready, loaded, pick);
             }
@@ -350,13 +350,13 @@ internal sealed class MeetingAudio : IDisposable
             for (; QueuedSeconds(stream) > 30.0 && IsStreaming(stream);)
                 Thread.Sleep(100);
             return true;
-        }, 16000));
+        }, MeetingAudioStore.Rate));
         return new JsonObject { ["ok"] = true, ["fed"] = fed };
     }
 
-    private async Task<JsonObject> Stop(BridgeMessage m2)
+    private async Task<JsonObject> Stop(BridgeMessage m)
     {
-        if (m2.String("stream") is not { } id) throw new BridgeFailure("bad_request");
+        if (m.String("stream") is not { } id) throw new BridgeFailure("bad_request");
         await Task.WhenAll(_moonshine.StopStreamAsync(id), _parakeet.StopStreamAsync(id));
         return new JsonObject { ["ok"] = true };
     }
@@ -449,7 +449,7 @@ internal sealed class MeetingAudio : IDisposable
         if (now - _lastLevelSent >= TimeSpan.FromMilliseconds(90))
         {
             _lastLevelSent = now;
-            _owner?.Send("audio.levels", new JsonObject { ["them"] = Math.Round((double)Pcm.Rms(floats), 4) });
+            _owner?.Send("audio.levels", new JsonObject { ["them"] = Math.Round(Pcm.Rms(floats), 4) });
         }
         if (_paused) return;
         lock (_bufferGate)
