@@ -170,7 +170,7 @@ internal sealed class SelfTest {
             Skip("navigation and keys", "signed out: sign in in the app, quit it, then run the self-test again");
         else
         {
-            // Navigate by the SAME route strings the arrow keys use (AppController.shift: today±d).
+            // Navigate by the SAME route strings the arrow keys use.
             main.Navigate(new Route("tasks", null, null, null, null));
             Check("navigate → Tasks", await Until(() => main.State.Route?.View == "tasks", 10), main.State.Route?.View);
             main.Navigate(new Route("today", null, null, null, null));
@@ -262,7 +262,7 @@ internal sealed class SelfTest {
 
         var speech = ModelStore.Shared;
         Info("speech", $"{speech.MoonshineStatus}; Smaller {(speech.SmallerBuiltIn ? "built in" : speech.SmallerInstalled ? "downloaded" : "missing")}; More Accurate {(speech.ParakeetInstalled ? "downloaded" : "not downloaded")}");
-        // N26: the x64 image ships Smaller in the bundle (a release build; a debug run has
+        // The x64 image ships Smaller in the bundle (a release build; a debug run has
         // no bundle yet); ARM64 ships none and Smaller doesn't run there.
         if (AppConfig.Platform == "x64")
         {
@@ -270,7 +270,7 @@ internal sealed class SelfTest {
             Check("Smaller built in (release build)", speech.SmallerBuiltIn);
         }
         else
-            Check("no Smaller on ARM64 (N26)", !speech.MoonshineLoads && caps.Contains("nativeTranscription") == speech.ParakeetInstalled);
+            Check("no Smaller on ARM64", !speech.MoonshineLoads && caps.Contains("nativeTranscription") == speech.ParakeetInstalled);
         Check("capability nativeTranscription ⇔ an engine runs here", caps.Contains("nativeTranscription") == speech.AnyEngine);
         Check("capability parakeet ⇔ More Accurate downloaded", caps.Contains("parakeet") == speech.ParakeetInstalled);
         Check("capability bundledSpeechModels ⇔ Smaller built in", caps.Contains("bundledSpeechModels") == speech.SmallerBuiltIn);
@@ -294,7 +294,7 @@ internal sealed class SelfTest {
         _app.Pill.Update(recording);
         await Task.Delay(400);            // let the window paint once
         var summary = _app.Pill.Summary;
-        Check("pill shows while recording", summary.Shown && summary.OnTop, $"{summary.Item2}, {summary.Meters} meters, {string.Join("/", summary.Buttons)}");
+        Check("pill shows while recording", summary.Shown && summary.OnTop, $"{summary.Time}, {summary.Meters} meters, {string.Join("/", summary.Buttons)}");
         Check("pill buttons", summary.Buttons is ["Transcript", "Pause", "Stop"]);
         Check("pill: the carp (shows FenlaTor)", summary.Carp);
         Check("the capturing notification-area icon ships", File.Exists(AppConfig.CapturingIconPath));
@@ -487,7 +487,7 @@ internal sealed class SelfTest {
         var before = Win32.ScreenPatchMean(area.X + 8, area.Y + 8, 40);
         main.SendToBackground();
         // The screen is sampled once the film is at least 0.3 s in.
-        await Until(() => main.Animator.Elapsed >= 0.300, 3);     // the full-screen moment (N3)
+        await Until(() => main.Animator.Elapsed >= 0.300, 3);     // the full-screen moment
         var centre = Win32.ScreenPatchMean(cx - 8, cy - 8, 16);
         var corner = Win32.ScreenPatchMean(area.X + 8, area.Y + 8, 40);
         var drift = Math.Abs(before.R - corner.R) + Math.Abs(before.G - corner.G) + Math.Abs(before.B - corner.B);
@@ -531,7 +531,7 @@ internal sealed class SelfTest {
         // The standalone helper owns port 52849. Testing there would reach that helper, not this
         // app's, so the check stands down.
         if (FenlaTor.Audio.HelperService.StandaloneHelperRunning
-            && Preferences.Shared.HelperPort == 52849)
+            && Preferences.Shared.HelperPort == AudioHelper.HelperSettings.Current.Port)
         {
             Skip("browser socket", "the standalone Audio Helper serves browsers (or run with another helperPort)");
             return;
@@ -562,7 +562,7 @@ internal sealed class SelfTest {
         if (sample is null) { Skip("spoken sample", "no voice installed"); return; }
         // One second of silence at 16 kHz is appended so the engines can finish the last phrase
         // before the stream stops.
-        var samples = sample.Concat(new float[16000]).ToArray();   // 1 s of trailing silence
+        var samples = sample.Concat(new float[Pcm.SampleRate]).ToArray();   // 1 s of trailing silence
 
         static bool Recognised(string t) =>
             t.Contains("budget", StringComparison.OrdinalIgnoreCase) && t.Contains("sales", StringComparison.OrdinalIgnoreCase);
@@ -639,9 +639,9 @@ internal sealed class SelfTest {
         // the integer division.
         if (channels > 1)
             mono = Enumerable.Range(0, mono.Length / channels)
-                .Select(i => (float)Enumerable.Range(0, channels).Average(c => mono[i * channels + c])).ToArray();
+                .Select(i => Enumerable.Range(0, channels).Average(c => mono[i * channels + c])).ToArray();
         // Already at 16 kHz, so the mono data is returned without interpolation.
-        if (rate == 16000) return mono;
+        if (rate == Pcm.SampleRate) return mono;
         // Output length is the input length scaled by 16000/rate, widened to long so the
         // multiplication can't overflow int. For example, 22050 samples at 22050 Hz become 16000
         // samples.
@@ -652,7 +652,7 @@ internal sealed class SelfTest {
             // Each output sample maps back to a fractional source position. At 22050 Hz, output
             // index 100 reads source position 137.8, so it blends samples 137 and 138 with weights
             // 0.2 and 0.8.
-            double src = i * (double)rate / 16000;
+            double src = i * (double)rate / Pcm.SampleRate;
             int j = (int)src;
             float frac = (float)(src - j);
             // Past the last pair there is nothing to blend with, so the final sample is held.
@@ -698,8 +698,8 @@ internal sealed class SelfTest {
         }
         // Only a FrameworkElement gets a peer, so other roots report nothing.
         if (root is FrameworkElement f &&
-            Microsoft.UI.Xaml.Automation.Peers.FrameworkElementAutomationPeer.CreatePeerForElement(f) is { } root0)
-            Walk(root0);
+            Microsoft.UI.Xaml.Automation.Peers.FrameworkElementAutomationPeer.CreatePeerForElement(f) is { } rootPeer)
+            Walk(rootPeer);
         return missing;
     }
 

@@ -36,7 +36,7 @@ internal sealed class ModelStore
     /// </summary>
     private readonly Lazy<(bool loads, string reason, int? version)> _moonshine = new(() =>
     {
-        if (!MoonshineSupported) return (false, "no ARM64 build (N26)", null);
+        if (!MoonshineSupported) return (false, "no ARM64 build", null);
         // Windows keeps the library beside the executable; tell the wrapper where to find it
         // before loading it.
         MoonshineNative.UseDirectory(AppContext.BaseDirectory);
