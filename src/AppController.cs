@@ -96,7 +96,7 @@ internal sealed class AppController
         _native.ShowTrayIcon("FenlaTor");
         // Only if never asked before and the user hasn't pinned the icon off;
         // see TrayPromotion for why HKCU and when.
-        TrayPromotion.PromoteOnce(TrayToggle);
+        TrayPromotion.PromoteOnce(NativeHost.TrayIconId);
         RegisterShowShortcut();
         Notifier.Register();
         Notifier.Capture += CaptureDetectedMeeting;
@@ -164,7 +164,7 @@ internal sealed class AppController
         // FenlaTor for Windows captures meetings itself; the standalone helper,
         // which listens on the same port, is the fallback, not the rival.
         Helper.StartIfPossible(ignoringStandalone: AppConfig.Launch.SelfTest != null
-                               && Preferences.Shared.HelperPort != 52849);
+                               && Preferences.Shared.HelperPort != HelperSettings.Current.Port);
 
         // Offer to look out for calls starting — a tray reminder and, if asked,
         // a notification. Off unless the user turned it on; see MeetingDetector.

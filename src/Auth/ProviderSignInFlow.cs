@@ -16,12 +16,12 @@ namespace FenlaTor.Auth;
 // by the OS to a new copy, which passes it to the running copy through a file and a named
 // event; the bridge request that was waiting is then answered with the link.
 internal sealed class ProviderSignInFlow {
-    readonly DispatcherQueue ts;
+    readonly DispatcherQueue ui;
     public const string ReturnEventName = @"Local\FenlaTor.Desktop.SignIn";
     private const string LinkKey = @"Software\Classes\fenlator";
     static string ReturnFile => Path.Combine(AppConfig.DataDirectory, "sign-in-return.txt");
 
-    public ProviderSignInFlow(DispatcherQueue ui) => ts = ui;
+    public ProviderSignInFlow(DispatcherQueue ui) => this.ui = ui;
 
     // Unpackaged, a registration is what makes the browser offer a landing back in FenlaTor —
     // unregistered, the return link finds nothing to open.
@@ -77,7 +77,7 @@ internal sealed class ProviderSignInFlow {
                 // Signals that find no file, or a file that can't be read, deliver nothing; the
                 // file is removed so a stale link isn't redelivered.
                 try { link = File.ReadAllText(ReturnFile).Trim(); File.Delete(ReturnFile); } catch { }
-                if (link != null) ts.TryEnqueue(() => Deliver(link));
+                if (link != null) ui.TryEnqueue(() => Deliver(link));
             }
         }) { IsBackground = true, Name = "FenlaTor sign-in link listener" }.Start();
     }
@@ -144,7 +144,7 @@ internal sealed class ProviderSignInFlow {
         await Task.Delay(TimeSpan.FromSeconds(5)).ConfigureAwait(false);
         while (SecondCopyStarting() && DateTime.UtcNow < deadline)
             await Task.Delay(TimeSpan.FromSeconds(1)).ConfigureAwait(false);
-        ts.TryEnqueue(() => {
+        ui.TryEnqueue(() => {
             // Both must still match: a newer request or a later focus change makes this check
             // stale.
             if (!ReferenceEquals(pending, this.pending) || activations != activation) return;

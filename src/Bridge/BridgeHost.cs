@@ -170,10 +170,10 @@ internal sealed class BridgeHost
         // Duplicates are removed so each capability is advertised once.
         caps.AddRange(CapabilityProvider().Distinct());
         Capabilities = caps.AsReadOnly();
-        var caps2 = new System.Text.Json.Nodes.JsonArray();
+        var capabilityArray = new System.Text.Json.Nodes.JsonArray();
         foreach (var capability in Capabilities)
         {
-            caps2.Add(capability);
+            capabilityArray.Add(capability);
         }
         var data = new JsonObject
         {
@@ -181,7 +181,7 @@ internal sealed class BridgeHost
             ["appVersion"] = AppConfig.Version,
             ["platform"] = "windows",
             ["role"] = "main",
-            ["capabilities"] = caps2,
+            ["capabilities"] = capabilityArray,
         };
         if (msg.Id is not null)
         {
