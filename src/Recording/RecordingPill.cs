@@ -150,7 +150,7 @@ internal sealed class RecordingPill : Window
 		canvas.Children.Add(Stroked(new Polyline { Points = Points(CarpLogo.Fin) }, 2.2 * scale));
 		canvas.Children.Add(Stroked(new Polygon { Points = Points(CarpLogo.Tail) }, 2.2 * scale));
 		canvas.Children.Add(Stroked(new Polygon { Points = Points(CarpLogo.Body) }, 2.2 * scale));
-		var center = P(CarpLogo.Eye); var radius = 1.8 * scale;
+		var center = P(CarpLogo.Eye); var radius = CarpLogo.EyeRadius * scale;
 		var eye = new Ellipse { Width = 2 * radius, Height = 2 * radius, Fill = brush };
 		Canvas.SetLeft(eye, center.X - radius); Canvas.SetTop(eye, center.Y - radius);
 		canvas.Children.Add(eye);
@@ -293,7 +293,7 @@ internal sealed class RecordingPill : Window
 			var line = _line.Text;
 			var actions = new[] { _action, _open, _pause, _stop }
 				.Where(b => b.Visibility == Visibility.Visible)
-				.Select(b => (string)((TextBlock)((StackPanel)b.Content).Children[1]).Text)
+				.Select(b => ((TextBlock)((StackPanel)b.Content).Children[1]).Text)
 				.ToArray();
 			var meters = _meterViews.Count;
 			var aot = AppWindow.Presenter is OverlappedPresenter op && op.IsAlwaysOnTop;

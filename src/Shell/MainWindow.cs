@@ -663,7 +663,7 @@ sealed class MainWindow : Window, IBridgeHandler
 
     void OnPermissionRequested(CoreWebView2 sender, CoreWebView2PermissionRequestedEventArgs e)
     {
-        // Recording (13.9/13.10) captures the microphone; clipboard read is granted too.
+        // Recording captures the microphone; clipboard read is granted too.
         // Other origins never get either.
         var ours = WebOrigin.From(e.Uri) == AppConfig.AppOrigin;
         // Allow needs both an app-origin match and one of the two kinds. Every other request is
@@ -901,7 +901,7 @@ sealed class MainWindow : Window, IBridgeHandler
 
     /// <summary>
     /// When the process slept through suspension the WebSocket usually survived, but the page
-    /// may have missed broadcasts; tell it to resync non-destructively (9.5a).
+    /// may have missed broadcasts; tell it to resync non-destructively.
     /// </summary>
     public void Woke()
     {
@@ -971,7 +971,7 @@ sealed class MainWindow : Window, IBridgeHandler
         var taken = new List<Shortcut>();
 
         // Host shortcuts are added to "taken" first, so page commands cannot claim their keys.
-        void Any(string text, Action action)
+        void AddHostShortcut(string text, Action action)
         {
             var s = Shortcut.Parse(text);
             taken.Add(s);
@@ -979,9 +979,9 @@ sealed class MainWindow : Window, IBridgeHandler
             AddAccelerator(s, action);
         }
 
-        Any("ctrl+,", () => _app.ShowSettings());
-        Any("f11", ToggleFullScreen);
-        if (AppConfig.Launch.DevTools) Any("f12", () => _core?.OpenDevToolsWindow());
+        AddHostShortcut("ctrl+,", () => _app.ShowSettings());
+        AddHostShortcut("f11", ToggleFullScreen);
+        if (AppConfig.Launch.DevTools) AddHostShortcut("f12", () => _core?.OpenDevToolsWindow());
 
         foreach (var (id, shortcut) in ShortcutResolver.Resolve(
             Commands.Select(c => (c.Id, c.Shortcut)), taken))

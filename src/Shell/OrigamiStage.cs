@@ -86,11 +86,11 @@ internal sealed class OrigamiStage
         var fin = To(CarpLogo.Fin);
         Point[] window6 = { P(-w / 2, 0), P(-w / 2, h / 2), P(w / 2, h / 2), P(w / 2, 0), P(w / 2, -h / 2), P(-w / 2, -h / 2) };
         Point[] half6 = { P(-w / 2, 0), P(-w / 2, h / 2), P(0, h / 2), P(0, 0), P(0, -h / 2), P(-w / 2, -h / 2) };
-        Point[] left4 = { P(0, h / 2), P(w / 2, h / 2), P(w / 2, -h / 2), P(0, -h / 2) };
+        Point[] right4 = { P(0, h / 2), P(w / 2, h / 2), P(w / 2, -h / 2), P(0, -h / 2) };
         // A zero-width strip on the centre line; flap1 passes through it, so the flap looks
         // edge-on halfway through the turn.
         Point[] edge4 = { P(0, h / 2), P(0, h / 2), P(0, -h / 2), P(0, -h / 2) };
-        Point[] right4 = { P(0, h / 2), P(-w / 2, h / 2), P(-w / 2, -h / 2), P(0, -h / 2) };
+        Point[] left4 = { P(0, h / 2), P(-w / 2, h / 2), P(-w / 2, -h / 2), P(0, -h / 2) };
         Point a = P(-56, 0), b = P(0, 56), c = P(56, 0), d = P(0, -56), o = P(0, 0);
         Point[] wave = { a, Mid(a, b), b, c, d, Mid(d, a) };
         Point[] tucked = { a, Mid(a, b), b, o, d, Mid(d, a) };
@@ -125,7 +125,7 @@ internal sealed class OrigamiStage
             _popper.View.Children.Add(_look);
         }
 
-        var flap1 = Shape(left4, PaperFront, Coral, 1.0);
+        var flap1 = Shape(right4, PaperFront, Coral, 1.0);
         flap1.Opacity = 0;
         if (look is not null)
         {
@@ -151,10 +151,10 @@ internal sealed class OrigamiStage
         creases.Lines = CarpLogo.FaintLines.Select(l => To(l)).ToArray();
         creases.StrokeEnd = 0;
         creases.Opacity = 0.55;
-        var eye = Shape(Circle(ToLogo(CarpLogo.Eye), 1.8 * s), Coral, null, 0, closed: true);
+        var eye = Shape(Circle(ToLogo(CarpLogo.Eye), CarpLogo.EyeRadius * s), Coral, null, 0, closed: true);
         eye.Opacity = 0;
 
-        void P_<TV>(Action<TV> set, TV[] values, double[] times, Ease[]? timing, Func<TV, TV, double, TV> lerp)
+        void AddKey<TV>(Action<TV> set, TV[] values, double[] times, Ease[]? timing, Func<TV, TV, double, TV> lerp)
         {
             var v = values.ToList(); var t = times.ToList();
             // One ease per gap between values; an explicit timing array must hold values.Length -
@@ -166,9 +166,9 @@ internal sealed class OrigamiStage
             if (t[^1] < FoldTotal) { v.Add(v[^1]); t.Add(FoldTotal); e.Add(Ease.Linear); }
             _keys.Add(new FoldKey<TV>(set, v.ToArray(), t.ToArray(), e.ToArray(), lerp));
         }
-        void Num(Action<double> set, double[] values, double[] times, Ease[]? timing = null) => P_(set, values, times, timing, Lerp.Number);
-        void Col(Action<Color> set, Color[] values, double[] times, Ease[]? timing = null) => P_(set, values, times, timing, Lerp.Colour);
-        void Path(Action<Point[]> set, Point[][] values, double[] times, Ease[]? timing = null) => P_(set, values, times, timing, (x, y, f) => Lerp.Points(x, y, f));
+        void Num(Action<double> set, double[] values, double[] times, Ease[]? timing = null) => AddKey(set, values, times, timing, Lerp.Number);
+        void Col(Action<Color> set, Color[] values, double[] times, Ease[]? timing = null) => AddKey(set, values, times, timing, Lerp.Colour);
+        void Path(Action<Point[]> set, Point[][] values, double[] times, Ease[]? timing = null) => AddKey(set, values, times, timing, (x, y, f) => Lerp.Points(x, y, f));
 
         // Both transitions 0.02→0.021 and 0.38→0.39→0.391 are near-instant snaps; the long gaps
         // between them are the visible folds.
@@ -187,7 +187,7 @@ internal sealed class OrigamiStage
         }
 
         Num(o => flap1.Opacity = o, new double[] { 0, 1, 1, 0 }, new[] { 0.02, 0.021, 0.2, 0.201 });
-        Path(p => flap1.Lines = new[] { p }, new[] { left4, edge4, right4 }, new[] { 0.02, 0.11, 0.2 }, new[] { Ease.In, Ease.Out });
+        Path(p => flap1.Lines = new[] { p }, new[] { right4, edge4, left4 }, new[] { 0.02, 0.11, 0.2 }, new[] { Ease.In, Ease.Out });
         // The flap face switches from front to back at the instant it is edge-on.
         Col(c => flap1.Fill = c, new[] { PaperFront, PaperFront, PaperBack }, new[] { 0, 0.11, 0.111 });
 
@@ -353,8 +353,7 @@ internal sealed class OrigamiStage
         // Reversed keys run at 0.72 speed, so the unfold takes FoldTotal × 0.72 of wall time and
         // starts after the swim and turn; holdFirst keeps the folded pose until then.
         ApplyKeys(_keys.Select(k => k.Reversed(FoldTotal)), 0.72, inDur + mirrorDelay, true);
-        double forward = FoldTotal * 0.72;
-        return inDur + mirrorDelay + forward;
+        return inDur + mirrorDelay + FoldTotal * 0.72;
     }
 
     /// <summary>

@@ -37,7 +37,7 @@ internal sealed class SummonAnimator
     private readonly Stopwatch _clock = new();
     private double _end, _fade; // fold phase, then the overlay's fade-out
     private int _frames;        // frames rendered this run
-    private Action? _firstFrame; // the hide, run on the second frame of an out
+    private Action? _pendingHide; // the hide, run on the second frame of an out
     private Action? _done;      // run once the fold phase has ended
     private int _film;          // the run ordinal — a cancelled out's leftover capture is discarded
     private ImageSource? _lastLook; // the latest captured look of the window
@@ -100,7 +100,7 @@ internal sealed class SummonAnimator
             _end = 0.16;
             _fade = 0;
         }
-        _firstFrame = null;
+        _pendingHide = null;
         _done = () => Win32.Cloak(window.Hwnd, false);
         Run();
         return true;
@@ -138,8 +138,8 @@ internal sealed class SummonAnimator
         if (Origami)
         {
             _stage = new OrigamiStage(overlay.Root, new Size(bounds.Width / overlay.Scale, bounds.Height / overlay.Scale));
-            // Only the second item of PlayOut's result is used, as the fold's end time.
-            _end = _stage.PlayOut(rect, look, HomeOn(overlay, bounds)).Item2;
+            // Only PlayOut's DoneAt is used, as the fold's end time.
+            _end = _stage.PlayOut(rect, look, HomeOn(overlay, bounds)).DoneAt;
         }
         else
         {
@@ -148,7 +148,7 @@ internal sealed class SummonAnimator
             _end = 0.14;
         }
         _fade = 0;
-        _firstFrame = hide;
+        _pendingHide = hide;
         _done = null;
         Run();
     }
@@ -159,7 +159,7 @@ internal sealed class SummonAnimator
     {
         if (!IsAnimating) return;
         // Both callbacks are read before Finish, which clears them.
-        var hide = _firstFrame;
+        var hide = _pendingHide;
         var done = _done;
         Finish();
         hide?.Invoke();     // a cancelled out still hides — the press meant it
@@ -204,9 +204,9 @@ internal sealed class SummonAnimator
         // Hiding on the second frame rather than the first gives the overlay one presented frame
         // showing the look before the real window goes away, so nothing flickers through between
         // them.
-        if (_frames == 2 && _firstFrame is { } hide)
+        if (_frames == 2 && _pendingHide is { } hide)
         {
-            _firstFrame = null;
+            _pendingHide = null;
             hide();
         }
         if (t < _end)
@@ -234,9 +234,9 @@ internal sealed class SummonAnimator
         }
         // An out so short that it ends before the second frame still hides here, so the hide
         // always runs once per completed out.
-        if (_firstFrame is { } pending)
+        if (_pendingHide is { } pending)
         {
-            _firstFrame = null;
+            _pendingHide = null;
             pending();
         }
         Finish();
@@ -250,7 +250,7 @@ internal sealed class SummonAnimator
         _stage = null;
         _fadeAnim = null;
         // A retired animation can never hide later.
-        _firstFrame = _done = null;
+        _pendingHide = _done = null;
         // HideNow is called on a null-checked field so Finish never creates an overlay only to
         // hide it.
         _overlay?.HideNow(); // a hidden overlay is inert — no click surface, nothing stays up
@@ -276,7 +276,7 @@ internal sealed class SummonAnimator
         IsAnimating = true;
         try
         {
-            foreach (var branchOut in new[] { false, true })
+            foreach (var playIn in new[] { false, true })
             {
                 overlay.Root.Children.Clear();
                 // A solid backdrop behind the fold.
@@ -288,11 +288,11 @@ internal sealed class SummonAnimator
                 });
                 var stage = new OrigamiStage(overlay.Root, new Size(bounds.Width / overlay.Scale, bounds.Height / overlay.Scale));
                 var rect = LocalRect(overlay, frame.Value);
-                // The first pass, with branchOut false, plays the out; the second plays the in.
+                // The first pass, with playIn false, plays the out; the second plays the in.
                 // The file names follow this flag.
-                var end = branchOut
+                var end = playIn
                     ? stage.PlayIn(rect, null, HomeOn(overlay, bounds))
-                    : stage.PlayOut(rect, null, HomeOn(overlay, bounds)).Item2;
+                    : stage.PlayOut(rect, null, HomeOn(overlay, bounds)).DoneAt;
                 // Times past the branch's end, with 0.01s of slack for rounding, are skipped, so
                 // each branch saves only poses within its own timeline.
                 foreach (var t in times.Where(t => t <= end + 0.01))
@@ -304,7 +304,7 @@ internal sealed class SummonAnimator
                     // 2560-unit-wide display at scale 1 gives 1280-pixel-wide images.
                     await target.RenderAsync(overlay.Root, (int)(bounds.Width / overlay.Scale / 2), (int)(bounds.Height / overlay.Scale / 2));
                     var pixels = (await target.GetPixelsAsync()).ToArray(); // premultiplied BGRA8
-                    var path = Path.Combine(directory, $"origami-{(branchOut ? "in" : "out")}-{t:0.00}.png");
+                    var path = Path.Combine(directory, $"origami-{(playIn ? "in" : "out")}-{t:0.00}.png");
                     using var copy = File.Create(path);
                     var encoder = await WGImaging.BitmapEncoder.CreateAsync(
                         WGImaging.BitmapEncoder.PngEncoderId, copy.AsRandomAccessStream());
