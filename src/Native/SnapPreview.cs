@@ -78,7 +78,7 @@ internal static class SnapPreview
         if (!Visible || !_fade || _alpha >= Opacity) return;
         // Steps of 17 are capped at Opacity, so the fade from 0 reaches 96 in six ticks (17, 34,
         // 51, 68, 85, 96).
-        _alpha = (byte)Math.Min(Opacity, _alpha + 16 + 1);
+        _alpha = (byte)Math.Min(Opacity, _alpha + 17);
         SetLayeredWindowAttributes(_hwnd, 0, _alpha, LWA_ALPHA);
     }
 
